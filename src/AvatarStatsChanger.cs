@@ -599,7 +599,7 @@ namespace AvatarStatsChanger
             {
                 _refreshAt = -1.0f;
                 Avatar av = CurrentAvatar();
-                if (av != null && Settings.Enabled.Value)
+                if (av != null)
                 {
                     try
                     {

@@ -94,9 +94,13 @@ namespace AvatarStatsChanger.Tests
             FloatElement[] rows = Host.Rows(Host.Menu("Avatar Mass", "Chest Mass"));
             rows[0].Step(1);
 
+            Host.Advance(0.5f);
+            Host.Log.GetStringBuilder().Clear();
             Host.Toggle("Enabled");
+            Host.Advance(0.5f);
             rows[0].Step(1);
 
+            Assert.Contains("PhysicsRig.SetBodyMassDistribution", Host.Log.ToString());
             Assert.Equal(2f, avatar._massChest);
             Assert.Equal(20f, avatar._massTotal);
             Assert.True(Settings.Touched[6].Value);
