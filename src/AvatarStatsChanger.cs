@@ -795,9 +795,8 @@ namespace AvatarStatsChanger
 
         private static readonly FloatElement[][] _rows = new FloatElement[AvatarEditor.Count][];
 
-        private static void BuildStatPage(Page parent, int index)
+        private static void BuildStatPage(Page parent, int idx)
         {
-            int idx = index;
             Page page = parent.CreatePage(AvatarEditor.Labels[idx], Color.white);
 
             // One row per increment step, so a number can be walked up by
@@ -935,9 +934,8 @@ namespace AvatarStatsChanger
         private static string[] _slotNameEdit = new string[SlotCount];
         private static FunctionElement[] _slotInfo = new FunctionElement[SlotCount];
 
-        private static void BuildPresetPage(Page parent, int slot)
+        private static void BuildPresetPage(Page parent, int s)
         {
-            int s = slot;
             Page page = parent.CreatePage("Preset " + (s + 1).ToString(), Color.white);
 
             _slotNameEdit[s] = SlotName(s) ?? ("Preset " + (s + 1).ToString());
