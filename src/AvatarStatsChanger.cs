@@ -537,8 +537,8 @@ namespace AvatarStatsChanger
                         // Called in this order on the physics rig. A method that cannot be found
                         // is skipped without a log.
                         TryInvoke(body, "CalibrateJoints", av);
-                        TryInvoke(body, "SetBodyMassDistribution", System.Array.Empty<object>());
-                        TryInvoke(body, "UpdateTotalDerivatives", System.Array.Empty<object>());
+                        TryInvoke(body, "SetBodyMassDistribution");
+                        TryInvoke(body, "UpdateTotalDerivatives");
                     }
                 }
                 catch (Exception) { }
