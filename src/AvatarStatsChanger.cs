@@ -209,7 +209,6 @@ namespace AvatarStatsChanger
             }
 
             float[] values = new float[Count + 1];
-            System.Text.StringBuilder sb = new System.Text.StringBuilder();
             for (int i = 0; i < Count; i++)
             {
                 // NaN marks a stat that was not found or could not be read; ApplyTo leaves such a
@@ -220,7 +219,6 @@ namespace AvatarStatsChanger
                     try
                     {
                         values[i] = (float)_loaded[i].GetValue(av, null);
-                        sb.Append(Labels[i]).Append('=').Append(values[i].ToString("0.###")).Append("  ");
                     }
                     catch (Exception) { }
                 }
