@@ -1,4 +1,4 @@
-// One test a job of the mod (shared/JOBS.md), through the menu as a player uses it.
+// One test for each thing the mod does, through the menu as a player uses it.
 using System.IO;
 using System.Linq;
 using BoneLib;
